@@ -15,7 +15,8 @@ namespace conversionDLL
         public static Int32 asfComplexity, asfQP, asfMaxKeyFrameDist, asfNumBFrames;
         public static Boolean asfTopFrameFirst;
         public static uint demoCutoffMS;
-        public static Int32 maxFramesToProcess, fileSize, pulldownPattern;
+        public static Int32 maxFramesToProcess, pulldownPattern;
+        public static Int64 fileSize;
 
         public static double percentage;
         public static Boolean abort;
@@ -60,7 +61,8 @@ namespace conversionDLL
 
         public static void internal_log(sbyte* p)
         {
-            String s = new String(p);
+            // One byte a character, as String2CharPtr writes it.
+            String s = Encoding.Latin1.GetString(MemoryMarshal.CreateReadOnlySpanFromNullTerminated((byte*)p));
             log.Append(s);
             logFile?.Write(s);
         }
@@ -202,7 +204,7 @@ namespace conversionDLL
             maxFramesToProcess = n;
         }
 
-        public static void _setFileSize(int n)
+        public static void _setFileSize(Int64 n)
         {
             fileSize = n;
         }

@@ -112,7 +112,7 @@ namespace conversionDLL
 
         public static void setFileSize(Int64 nSize)
         {
-            Module1._setFileSize((int) nSize);
+            Module1._setFileSize(nSize);
         }
 
         public static unsafe FormatDetailsClass getFormatDetails(IntPtr ptr)

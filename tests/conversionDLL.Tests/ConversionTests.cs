@@ -40,8 +40,8 @@ public unsafe class ConversionTests
     {
         Logger.clearLog();
         Logger.log("one\n");
-        Logger.log("two\n");
-        Assert.Equal("one\ntwo\n", Logger.getLog());
+        Logger.log("café\n");
+        Assert.Equal("one\ncafé\n", Logger.getLog());
         Logger.clearLog();
         Assert.Equal("", Logger.getLog());
     }
@@ -96,8 +96,10 @@ public unsafe class ConversionTests
         new ASFMuxer().SetQuality(3, 8, 60, 2);
         Decoder.setDemoCutoff(30000);
         Decoder.setPulldownPattern(1);
-        Assert.Equal((3, 8, 60, 2, 30000u, 1), (Module1.asfComplexity, Module1.asfQP,
-            Module1.asfMaxKeyFrameDist, Module1.asfNumBFrames, Module1.demoCutoffMS, Module1.pulldownPattern));
+        Decoder.setFileSize(5L << 32);
+        Assert.Equal((3, 8, 60, 2, 30000u, 1, 5L << 32), (Module1.asfComplexity, Module1.asfQP,
+            Module1.asfMaxKeyFrameDist, Module1.asfNumBFrames, Module1.demoCutoffMS, Module1.pulldownPattern,
+            Module1.fileSize));
     }
 
     [Fact]
