@@ -116,12 +116,12 @@ namespace conversionDLL
             return o;
         }
 
-        public static Int32 kh(VDVideoInfo* p)
+        public static Int32 getBitRate(VDVideoInfo* p)
         {
             return p->bit_rate;
         }
 
-        public static Int64 kg(VDVideoInfo* p)
+        public static Int64 getDuration(VDVideoInfo* p)
         {
             return p->duration;
         }

@@ -125,9 +125,9 @@ namespace conversionDLL
             {
                 x = new FormatDetailsClass();
                 
-                x.bit_rate = Module1.kh(ptrInfo);
+                x.bit_rate = Module1.getBitRate(ptrInfo);
 
-                x.duration = (Int32 )Module1.kg(ptrInfo);
+                x.duration = (Int32 )Module1.getDuration(ptrInfo);
 
                 // Based on how the struct is actually layed out.
                 byte* raw = (byte*)ptrInfo;
