@@ -202,9 +202,9 @@ namespace conversionDLL
             Module1._freeFormatContext((void *)p);
         }
 
-        public static unsafe String getMakerName(Int32 modelCode)
+        public static unsafe String getMakerName(Int32 makerCode)
         {
-            string a = new String(Module1.getMakerName((uint )modelCode));
+            string a = new String(Module1.getMakerName((uint )makerCode));
             return a;
         }
     
