@@ -107,7 +107,7 @@ namespace conversionDLL
 
         public static void setMaxFilesToProcess(Int32 nMax)
         {
-            Module1._setMaxFramesToProcess((int) nMax);
+            Module1._setMaxFramesToProcess(nMax);
         }
 
         public static void setFileSize(Int64 nSize)
@@ -192,9 +192,7 @@ namespace conversionDLL
             *(double*)((byte*)p + 584) = 23.98;
             *((byte*)p + 592) = 0;
 
-            IntPtr ptr;
-            ptr = new IntPtr((void*)p);
-            return ptr;
+            return new IntPtr(p);
         }
 
         public static unsafe void freeFormatContext(IntPtr p)
@@ -204,33 +202,28 @@ namespace conversionDLL
 
         public static unsafe String getMakerName(Int32 makerCode)
         {
-            string a = new String(Module1.getMakerName((uint )makerCode));
-            return a;
+            return new String(Module1.getMakerName((uint)makerCode));
         }
     
         public static unsafe String getModelName(Int32 makerCode, Int32 modelCode)
         {
-            String a = new String(Module1.getModelName((uint)makerCode, (uint)modelCode));
-            return a;
+            return new String(Module1.getModelName((uint)makerCode, (uint)modelCode));
         }
 
         public static Int32 getModelPulldown(Int32 makerCode, Int32 modelCode)
         {
-            Int32 x = Module1.getModelPulldown((uint)makerCode, (uint)modelCode);
-            return x;
+            return Module1.getModelPulldown((uint)makerCode, (uint)modelCode);
         }
 
 
         public static unsafe String getDateTimeLongString(long datetime)
         {
-            String x = new String(Module1.getDateTimeLongString((ulong)datetime));
-            return x;
+            return new String(Module1.getDateTimeLongString((ulong)datetime));
         }
 
         public static unsafe String getDateTimeShortString(long datetime)
         {
-            String x = new String(Module1.getDateTimeShortString((ulong)datetime));
-            return x;
+            return new String(Module1.getDateTimeShortString((ulong)datetime));
         }
 
         public static void setPulldownPattern(int pattern)
@@ -253,8 +246,7 @@ namespace conversionDLL
 
         public static unsafe String getLog()
         {
-            String x = new String(Module1.get_log_raw());
-            return x;
+            return new String(Module1.get_log_raw());
         }
 
         public static void clearLog()
@@ -274,8 +266,7 @@ namespace conversionDLL
 
         public static double getPercentage()
         {
-            double x = Module1._getPercentage();
-            return x;
+            return Module1._getPercentage();
         }
 
         public static void resetPercentage()
@@ -304,8 +295,7 @@ namespace conversionDLL
 
         public unsafe String getError()
         {
-            String x = new string(Module1.ffmpegGetError(handle));
-            return x;
+            return new string(Module1.ffmpegGetError(handle));
         }
     }
 }
